@@ -52,6 +52,9 @@ namespace AlarmDisk
         {
             this.assembly = System.Reflection.Assembly.GetExecutingAssembly();
             InitializeComponent();
+            label1.Text = "AlarmDisk " + AppVersion + "\n" + CompanyName + "\n" + Copyright;
+            regText.Visibility = RegWarning;
+            regHyperLink.Inlines.Add("Your licence expires soon. Register AlarmDisk.");
         }
 
         private void regHyperLink_Click(object sender, RoutedEventArgs e)

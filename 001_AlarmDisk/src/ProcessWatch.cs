@@ -180,7 +180,7 @@ namespace AlarmDisk
             {
                 ProcessInfoWrapper_t wrapper = (ProcessInfoWrapper_t)obj;
 
-                if (wrapper.Action == ProcessListAction.INITIALIZE && wrapper.Initialize == null)
+                if (wrapper.Action == ProcessListAction.Initialize && wrapper.Initialize == null)
                 {
                     m_noData = true;
                     RestartRequest();
@@ -214,7 +214,7 @@ namespace AlarmDisk
                         m_baselineOnlyCnt = m_processList.Count;
                     }
 
-                    if (arg.Action == ProcessListAction.ADD)
+                    if (arg.Action == ProcessListAction.AddItem)
                     {
                         ProcessInfo_t append = arg.Process;
                         if (append == null)
@@ -222,7 +222,7 @@ namespace AlarmDisk
 
                         AddProcess(append);
                     }
-                    else if (arg.Action == ProcessListAction.REMOVE)
+                    else if (arg.Action == ProcessListAction.RemoveItem)
                     {
                         ProcessInfo_t remove = arg.Process;
 
@@ -243,16 +243,16 @@ namespace AlarmDisk
 
                             for (var i = 0; i < m_processList.Count; i++)
                             {
-                                if (m_processList[i].PType != ProcessType.COMBINED)
+                                if (m_processList[i].PType != ProcessType.BaselineOnly)
                                 {
                                     if (m_processList[i].ProcessID == remove.ProcessID)
                                     {
-                                        if (m_processList[i].PType == ProcessType.ACTIVE)
+                                        if (m_processList[i].PType == ProcessType.ActiveOnly)
                                         {
                                             m_activeOnlyCnt--;
                                             remActiveIdx = i;
                                         }
-                                        else if (m_processList[i].PType == ProcessType.BOTH)
+                                        else if (m_processList[i].PType == ProcessType.ActiveBaseline)
                                         {
                                             remBlIdx = i;
                                         }
@@ -269,7 +269,7 @@ namespace AlarmDisk
                                         }
                                     }
 
-                                    if (provLinkCmdIdx == -1 && m_processList[i].PType == ProcessType.ACTIVE &&
+                                    if (provLinkCmdIdx == -1 && m_processList[i].PType == ProcessType.ActiveOnly &&
                                         remove.Name == m_processList[i].Name)
                                     {
                                         provLinkCmdIdx = i;
@@ -285,7 +285,7 @@ namespace AlarmDisk
                                     if (provLinkCmdIdx != -1)
                                     {
                                         m_activeOnlyCnt--;
-                                        m_processList[provLinkCmdIdx].PType = ProcessType.BOTH;
+                                        m_processList[provLinkCmdIdx].PType = ProcessType.ActiveBaseline;
                                         baselineRemove = new ThreadStart(() =>
                                         {
                                             m_processList.RemoveAt(remBlIdx);
@@ -295,7 +295,7 @@ namespace AlarmDisk
                                     else
                                     {
                                         m_baselineOnlyCnt++;
-                                        m_processList[remBlIdx].PType = ProcessType.COMBINED;
+                                        m_processList[remBlIdx].PType = ProcessType.BaselineOnly;
                                     }
 
                                     blEquivRem = new ThreadStart(() =>
@@ -341,7 +341,7 @@ namespace AlarmDisk
 
 
                     }
-                    else if (arg.Action == ProcessListAction.INITIALIZE)
+                    else if (arg.Action == ProcessListAction.Initialize)
                     {
                         foreach (ProcessInfo_t process in arg.Initialize)
                         {
@@ -381,11 +381,11 @@ namespace AlarmDisk
 
                 for (int i = 0; i < m_processList.Count; i++)
                 {
-                    if (m_processList[i].PType != ProcessType.COMBINED)
+                    if (m_processList[i].PType != ProcessType.BaselineOnly)
                     {
                         if (process.ProcessID == m_processList[i].ProcessID)
                         {
-                            if (m_processList[i].PType == ProcessType.ACTIVE)
+                            if (m_processList[i].PType == ProcessType.ActiveOnly)
                             {                               
                                 m_activeOnlyCnt--;
                                 m_mw.Dispatcher.Invoke(new ThreadStart(() =>
@@ -394,7 +394,7 @@ namespace AlarmDisk
                                 }));
 
                             } 
-                            else if (m_processList[i].PType == ProcessType.BOTH)
+                            else if (m_processList[i].PType == ProcessType.ActiveBaseline)
                             {
                                 int blEquiv = -1;
                                 for (int j = 0; j < m_processList.Count; j++)
@@ -405,7 +405,7 @@ namespace AlarmDisk
                                     }
 
 
-                                    if (m_processList[j].PType == ProcessType.ACTIVE && m_processList[j].Compare(m_processList[i]))
+                                    if (m_processList[j].PType == ProcessType.ActiveOnly && m_processList[j].Compare(m_processList[i]))
                                     {
                                         blEquiv = j;
                                         break;
@@ -415,7 +415,7 @@ namespace AlarmDisk
                                 if (blEquiv == -1)
                                 {
                                     m_baselineOnlyCnt++;
-                                    m_processList[i].PType = ProcessType.COMBINED;
+                                    m_processList[i].PType = ProcessType.BaselineOnly;
 
                                     activeBlAdd = () =>
                                     {
@@ -430,7 +430,7 @@ namespace AlarmDisk
                                 else
                                 {
                                     m_activeOnlyCnt--;
-                                    m_processList[blEquiv].PType = ProcessType.BOTH;
+                                    m_processList[blEquiv].PType = ProcessType.ActiveBaseline;
                                     process2ActiveOnly = new ThreadStart(() =>
                                     {
                                         m_processList.RemoveAt(i);
@@ -454,7 +454,7 @@ namespace AlarmDisk
                     {
                         if (process.Compare(m_processList[i]))
                         {
-                            process.PType = ProcessType.BOTH;
+                            process.PType = ProcessType.ActiveBaseline;
                             m_baselineOnlyCnt--;
                             ThreadStart existingBaseline = new ThreadStart(() =>
                             {
@@ -473,7 +473,7 @@ namespace AlarmDisk
 
                 if (!wasAdded)
                 {
-                    process.PType = ProcessType.ACTIVE;
+                    process.PType = ProcessType.ActiveOnly;
                     m_activeOnlyCnt++;
                     ThreadStart addProcess = new ThreadStart(() =>
                     {

@@ -27,7 +27,7 @@ namespace AlarmDisk
             object recv = null;
             // Read failures are swallowed; the drive list then stays empty and the other fields
             // keep their initial empty values.
-            try { recv = AlarmDiskPipeClient.Read(WndSrvcCmd.DEVICELIST); }
+            try { recv = AlarmDiskPipeClient.Read(WndSrvcCmd.INIT); }
             catch { }
             ServiceDataPacket_t recvServiceData = recv as ServiceDataPacket_t;
             if (recvServiceData != null)
@@ -294,7 +294,7 @@ namespace AlarmDisk
             AlertWarning classification = Alert.AlertsDictionary[(Enum)((Alert)(value)).Type].Warning;
             switch (classification)
             {
-                case AlertWarning.CAUTION:
+                case AlertWarning.Minor:
                     // The binding parameter picks a variant: "Half" for the translucent colour,
                     // "White" or "Black" for contrast text; any other value falls through to the
                     // full-strength colour.
@@ -305,7 +305,7 @@ namespace AlarmDisk
                         if ((string)parameter == "Black") return AlarmDiskColors.Black;
                     }
                     return AlarmDiskColors.Yellow;
-                case AlertWarning.WARNING:
+                case AlertWarning.Moderate:
                     if (parameter != null)
                     {
                         if ((string)parameter == "Half") return AlarmDiskColors.HalfOrange;
@@ -313,7 +313,7 @@ namespace AlarmDisk
                         if ((string)parameter == "Black") return AlarmDiskColors.Black;
                     }
                     return AlarmDiskColors.Orange;
-                case AlertWarning.DANGER:
+                case AlertWarning.Severe:
                     if (parameter != null)
                     {
                         if ((string)parameter == "Half") return AlarmDiskColors.HalfRed;

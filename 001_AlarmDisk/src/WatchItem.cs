@@ -1,4 +1,3 @@
-using AlarmDiskService;
 using AlarmDiskShared;
 using System;
 using System.ComponentModel;

@@ -241,7 +241,7 @@ namespace ATA_Devices {
             IoPkt.ataPacket.commandReg = ADDefines.SMART_CMD;
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        ADDefines.SMART_SEND_DRIVE_COMMAND,               // Command
+                                        ADDefines.DEVIOCODE_002,                        // Command
                                         IoPkt,       // In Buffer
                                         32u,      // Buffer
                                         diskData,     // Out Buffer
@@ -268,7 +268,7 @@ namespace ATA_Devices {
             IoPkt.ataPacket.commandReg = ADDefines.SMART_CMD;
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        ADDefines.SMART_SEND_DRIVE_COMMAND,               // Command
+                                        ADDefines.DEVIOCODE_002,                        // Command
                                         IoPkt,       // In Buffer
                                         32u,      // Buffer
                                         diskData,     // Out Buffer
@@ -412,7 +412,7 @@ namespace ATA_Devices {
                 // Send the buffer to drive
                 Win32.Kernel32.DeviceIoControl(
                     m_drives[driveIndex].pHandle,
-                    ADDefines.IOCTL_IDE_PASS_THROUGH,
+                    ADDefines.DEVIOCODE_003,
                     sendBuffer,
                     (uint)(sendBuffer.Length),
                     sendBuffer,

@@ -93,6 +93,15 @@ namespace AlarmDiskShared {
         public const uint DEVIOCODE_002 = 0x0007C084;
         public const uint DEVIOCODE_003 = 0x0004D028;
 
+        public const byte ID_CMD                   = 0xEC;
+        public const byte SMART_CMD                = 0xB0;
+        public const byte SMART_READ_ATTRIB_VALUES = 0xD0;
+        public const byte SMART_READ_THRESHOLDS    = 0xD1;
+        public const byte SMART_ENABLE_SMART       = 0xD8;
+        public const byte SMART_DISABLE_SMART      = 0xD9;
+        public const byte SMART_CYL_LOW            = 0x4F;
+        public const byte SMART_CYL_HI             = 0xC2;
+
         public const ushort IDENTIFY_INPUT_SIZE   = 32;
         public const ushort IDENTIFY_DATA_SIZE    = 512;
         public const ushort IDENTIFY_PACKET_SIZE  = 528;
