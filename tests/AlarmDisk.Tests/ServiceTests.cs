@@ -31,13 +31,19 @@ namespace AlarmDisk.Tests
 
         public void Dispose()
         {
-            if (m_service != null)
-                Stop();
-            File.Delete(LOG);
-            if (File.Exists(LOG + ".test"))
-                File.Move(LOG + ".test", LOG);
-            File.Delete(m_drives);
-            Environment.SetEnvironmentVariable("ALARMDISK_DRIVES", m_oldDrives);
+            try
+            {
+                if (m_service != null)
+                    Stop();
+            }
+            finally
+            {
+                File.Delete(LOG);
+                if (File.Exists(LOG + ".test"))
+                    File.Move(LOG + ".test", LOG);
+                File.Delete(m_drives);
+                Environment.SetEnvironmentVariable("ALARMDISK_DRIVES", m_oldDrives);
+            }
         }
 
         void Start(params string[] drives)
@@ -49,6 +55,9 @@ namespace AlarmDisk.Tests
 
         void Stop()
         {
+            // The client does not wait for the service to act on what it sent, but the service
+            // answers in turn: once this is answered, the last command is done.
+            AlarmDiskPipeClient.Read(WndSrvcCmd.DEVICELIST);
             Call("OnStop", null);
             m_service = null;
         }
@@ -81,6 +90,19 @@ namespace AlarmDisk.Tests
             Assert.True(AlarmDiskPipeClient.Write(WndSrvcCmd.FILESYS_WATCH_PATHS,
                 new List<FileSysWatchPacket> { new FileSysWatchPacket(@"C:\data", false) }));
             Assert.Equal(@"C:\data", Init().fsysPaths.Single().path);
+        }
+
+        [Fact]
+        public void AClientThatBreaksOffLeavesThePipeAnswering()
+        {
+            Start(Drive("ST3500418AS", "S1", 10));
+            using (var client = new NamedPipeClientStream(".", ADDefines.DATA_PIPE_STREAM, PipeDirection.InOut))
+            {
+                client.Connect(2000);
+                client.Write(BitConverter.GetBytes((int)WndSrvcCmd.FILESYS_WATCH_PATHS), 0, 4);
+                client.Write(BitConverter.GetBytes(1000), 0, 4);
+            }
+            Assert.Equal("ST3500418AS", Init().devices.Single().DeviceID.Model);
         }
 
         [Fact]
@@ -124,6 +146,7 @@ namespace AlarmDisk.Tests
         {
             Start();
             Assert.True(Activation.RegisterDemo());
+            Stop();
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\MelsaRia\AlarmDisk", true))
             {
                 Assert.Equal("demo", key.GetValue("ADV"));
@@ -138,29 +161,31 @@ namespace AlarmDisk.Tests
         {
             Start();
             int me = System.Diagnostics.Process.GetCurrentProcess().Id;
-            bool asked = false;
-            ProcessInfoWrapper_t got;
-            // The watch, started by the request, may send a start or stop before the list.
-            do
+            // The watch, started by the request, also sends each process start and stop, and waits
+            // a second for every one that finds no catcher: this one listens until the service stops.
+            using (var catcher = new NamedPipeServerStream(ADDefines.PROCESS_CATCHER, PipeDirection.In))
             {
-                using (var catcher = new NamedPipeServerStream(ADDefines.PROCESS_CATCHER, PipeDirection.In))
+                Task wait = catcher.WaitForConnectionAsync();
+                Assert.True(AlarmDiskPipeClient.NonDataCmd(WndSrvcCmd.REFRESH_PROCESS_LIST));
+                ProcessInfoWrapper_t got;
+                do
                 {
-                    Task wait = catcher.WaitForConnectionAsync();
-                    if (!asked)
-                        Assert.True(asked = AlarmDiskPipeClient.NonDataCmd(WndSrvcCmd.REFRESH_PROCESS_LIST));
                     Assert.True(wait.Wait(20000));
                     got = (ProcessInfoWrapper_t)AlarmDiskPipe.Read(catcher);
-                }
-            } while (got.Action != ProcessListAction.Initialize);
-            Assert.Contains(got.Initialize, p => p.ProcessID == me);
+                    catcher.Disconnect();
+                    wait = catcher.WaitForConnectionAsync();
+                } while (got.Action != ProcessListAction.Initialize);
+                Assert.Contains(got.Initialize, p => p.ProcessID == me);
 
-            DateTime before = DateTime.Now.AddSeconds(-1);
-            var baseline = (List<ProcessInfo_t>)AlarmDiskPipeClient.Read(WndSrvcCmd.GET_NEW_BASELINE);
-            Assert.Contains(baseline, p => p.ProcessID == me && p.PType == ProcessType.BaselineOnly);
-            string[] made = Directory.GetFiles(ADDefines.BASELINE_FOLDER, "*.bl").Where(f => File.GetLastWriteTime(f) >= before).ToArray();
-            Assert.NotEmpty(made);
-            foreach (string file in made)
-                File.Delete(file);
+                DateTime before = DateTime.Now.AddSeconds(-1);
+                var baseline = (List<ProcessInfo_t>)AlarmDiskPipeClient.Read(WndSrvcCmd.GET_NEW_BASELINE);
+                Assert.Contains(baseline, p => p.ProcessID == me && p.PType == ProcessType.BaselineOnly);
+                string[] made = Directory.GetFiles(ADDefines.BASELINE_FOLDER, "*.bl").Where(f => File.GetLastWriteTime(f) >= before).ToArray();
+                Assert.NotEmpty(made);
+                foreach (string file in made)
+                    File.Delete(file);
+                Stop();
+            }
         }
 
         [Fact]

@@ -40,7 +40,6 @@ namespace AlarmDiskService {
             SaveLog();
 
             m_processWatch = new ServiceProcessWatch();
-            m_stopping = false;
             StartDataPipe();
         }
 
@@ -87,20 +86,27 @@ namespace AlarmDiskService {
             }
             m_dataPipe = new NamedPipeServerStream(ADDefines.DATA_PIPE_STREAM, PipeDirection.InOut, 1,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
-            m_dataPipe.BeginWaitForConnection(DataConnectionMade, m_dataPipe);
+            m_dataPipe.BeginWaitForConnection(DataConnectionMade, null);
         }
 
         private void DataConnectionMade(IAsyncResult result) {
-            NamedPipeServerStream pipe = (NamedPipeServerStream)result.AsyncState;
             try {
-                pipe.EndWaitForConnection(result);
-                Answer(pipe);
+                m_dataPipe.EndWaitForConnection(result);
+                Answer(m_dataPipe);
             } catch { }
-            pipe.Dispose();
 
+            // The same instance waits for the next client, so commands are answered in turn and,
+            // under Mono, a client that connected meanwhile is kept. A broken one is replaced.
             lock (m_pipeLock) {
-                if (!m_stopping)
-                    StartDataPipe();
+                if (!m_stopping) {
+                    try {
+                        m_dataPipe.Disconnect();
+                        m_dataPipe.BeginWaitForConnection(DataConnectionMade, null);
+                    } catch {
+                        m_dataPipe.Dispose();
+                        StartDataPipe();
+                    }
+                }
             }
         }
 
