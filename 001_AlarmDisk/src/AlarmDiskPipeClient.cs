@@ -111,6 +111,8 @@ namespace AlarmDisk
                         commPipe.Close();
                     }
                 }
+                else
+                    retval = null;
             }
             return retval;
         }

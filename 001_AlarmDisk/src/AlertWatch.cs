@@ -125,8 +125,9 @@ namespace AlarmDisk
             {
                 using (BELBEFENCryptWriter writer = new BELBEFENCryptWriter(new FileStream(dataFile, FileMode.Append)))
                 {
-                    m_Locations.Add(new alertFileLocation_t(alert, writer.BaseStream.Position));
+                    long loc = writer.BaseStream.Position;
                     writer.WriteLine(alert.DataString());
+                    m_Locations.Add(new alertFileLocation_t(alert, loc));
                 }
                 if (m_noAlerts)
                 {

@@ -116,9 +116,10 @@ namespace AlarmDisk
         }
 
         /// <summary>
-        /// Assigning a new collection subscribes to it and then recounts its items on a separate
-        /// thread. The counters are increased, not reset, so counts from earlier items stay in the
-        /// totals.
+        /// Assigning a new collection subscribes to it and then recounts its items on the
+        /// assigning thread, the one that also raises its changes, so that no change arrives
+        /// during the recount. The counters are increased, not reset, so counts from earlier
+        /// items stay in the totals.
         /// </summary>
         public ObservableCollection<FileSysChange_t> FSysChangeList
         {
@@ -131,31 +132,28 @@ namespace AlarmDisk
                 m_fileChangesList = value;
                 FSysChangeList.CollectionChanged += FSysChangeList_CollectionChanged;
 
-                new System.Threading.Thread(() =>
+                // Only items whose DateOnly equals the local date at the moment of the recount
+                // are counted.
+                var compareDay = DateTime.Now.Date;
+                foreach (var item in m_fileChangesList)
                 {
-                    // Only items whose DateOnly equals the local date at the moment of the recount
-                    // are counted.
-                    var compareDay = DateTime.Now.Date;
-                    foreach (var item in m_fileChangesList)
+                    if (item.DateOnly == compareDay)
                     {
-                        if (item.DateOnly == compareDay)
-                        {
-                            if (item.Type == WatcherChangeTypes.Renamed)
-                                m_renamedCnt++;
+                        if (item.Type == WatcherChangeTypes.Renamed)
+                            m_renamedCnt++;
 
-                            else if (item.Type == WatcherChangeTypes.Created)
-                                m_createdCnt++;
+                        else if (item.Type == WatcherChangeTypes.Created)
+                            m_createdCnt++;
 
-                            else if (item.Type == WatcherChangeTypes.Deleted)
-                                m_deletedCnt++;
-                        }
+                        else if (item.Type == WatcherChangeTypes.Deleted)
+                            m_deletedCnt++;
                     }
+                }
 
-                    NotifyPropertyChanged("TodaysRenamedCount");
-                    NotifyPropertyChanged("TodaysDeletedCount");
-                    NotifyPropertyChanged("TodaysCreatedCount");
-                    NotifyPropertyChanged("EventsTodayString");
-                }).Start();
+                NotifyPropertyChanged("TodaysRenamedCount");
+                NotifyPropertyChanged("TodaysDeletedCount");
+                NotifyPropertyChanged("TodaysCreatedCount");
+                NotifyPropertyChanged("EventsTodayString");
             }
         }
 
@@ -319,18 +317,18 @@ namespace AlarmDisk
         }
 
         /// <summary>
-        /// Climbs potentialChild towards the root until a folder name matches parentPath, then
-        /// compares both chains level by level. Returns true only when both reach the root
-        /// together. For C:\a\b\c and C:\a\b, "c" does not match "b", so the child moves up to
-        /// C:\a\b. From there b, a and C:\ match and both chains end, giving true. Equal paths also
-        /// return true.
+        /// Climbs potentialChild towards the root until its full path (without a trailing
+        /// separator) matches parentPath's, then walks both chains up to the root together.
+        /// For C:\a\b\c and C:\a\b, C:\a\b\c does not match, so the child moves up to C:\a\b. From
+        /// there both chains match and end together, giving true. Equal paths also return true.
         /// </summary>
         private bool IsChild(DirectoryInfo potentialChild, DirectoryInfo parentPath)
         {
             //go up the folder tree to find if we have parent folders to the potentialChild path
             while (true)
             {
-                if (parentPath != null && potentialChild != null && parentPath.Name == potentialChild.Name)
+                if (parentPath != null && potentialChild != null &&
+                    parentPath.FullName.TrimEnd(Path.DirectorySeparatorChar) == potentialChild.FullName.TrimEnd(Path.DirectorySeparatorChar))
                 {
                     parentPath = parentPath.Parent;
                     potentialChild = potentialChild.Parent;
@@ -423,14 +421,14 @@ namespace AlarmDisk
         }
 
         /// <summary>
-        /// Non-administrators may add only paths whose text contains their profile folder path.
+        /// Non-administrators may add only their profile folder and the folders beneath it.
         /// </summary>
         public bool Add(string path, bool includeSubs)
         {
             bool isAdmin = Status.IsAdGroup();
             string userDir = System.Environment.GetEnvironmentVariable("USERPROFILE");
 
-            if (isAdmin || (!isAdmin && path.Contains(userDir)))
+            if (isAdmin || (!isAdmin && userDir != null && IsChild(new DirectoryInfo(path), new DirectoryInfo(userDir))))
                 return AddWatchPath(path, includeSubs);
 
             System.Windows.MessageBox.Show("Can only add this path from an Administrator Account.");
@@ -481,13 +479,13 @@ namespace AlarmDisk
 
         /// <summary>
         /// Marks an entry IsParent when no other recursive entry is its ancestor anymore. Entries
-        /// already marked IsParent are left as they are.
+        /// already marked IsParent, and missing folders (NoExist), are left as they are.
         /// </summary>
         private void StartupOrphans()
         {
             foreach (WatchItem wItem in WatchList)
             {
-                if (wItem.Status != WatchItemStatus.IsParent)
+                if (wItem.Status == WatchItemStatus.IsChild)
                 {
                     if (!IsChildInWatchList(wItem.Path))
                         wItem.Status = WatchItemStatus.IsParent;

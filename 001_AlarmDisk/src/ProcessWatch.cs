@@ -359,8 +359,10 @@ namespace AlarmDisk
 
                 if (rerunCount > 0 && rerunCount < 100)
                 {
-                    Dispatcher.CurrentDispatcher.BeginInvoke(new ModifyProcessListDel(ModifyProcessList),
-                        System.Windows.Threading.DispatcherPriority.Background, arg, rerunCount);
+                    // Retried once the UI's pending work has run, on a pool thread: this pipe
+                    // thread has no message loop, and on the UI thread the lock could deadlock.
+                    m_mw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new ThreadStart(() =>
+                        ThreadPool.QueueUserWorkItem(state => ModifyProcessList(arg, rerunCount))));
                 }
             }
             catch

@@ -101,9 +101,9 @@ namespace AlarmDisk
             if (AlarmDiskPipeClient.Write(WndSrvcCmd.IGNORE_DEVICE_BY_NAME, device))
             {
                 object drvMaint = AlarmDiskPipeClient.Read(WndSrvcCmd.IGNORE_DEVICE_RESULT);
-                // Exact type match; if the write fails or the reply is another type, the current
-                // list is kept and false is returned.
-                if (drvMaint.GetType() == typeof(List<SMARTLogEntry>))
+                // Exact type match; if the write or the read fails or the reply is another type,
+                // the current list is kept and false is returned.
+                if (drvMaint != null && drvMaint.GetType() == typeof(List<SMARTLogEntry>))
                 {
                     List<SMARTLogEntry> recvDevList = (List<SMARTLogEntry>)drvMaint;
                     // The list is cleared and refilled rather than replaced, so bindings on the
@@ -519,7 +519,7 @@ namespace AlarmDisk
                 xmlSettings.Indent = true;
                 using (System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(sw, xmlSettings))
                 {
-                    System.Windows.Markup.XamlWriter.Save(ctrl, sw);
+                    System.Windows.Markup.XamlWriter.Save(ctrl.Template, xmlWriter);
                 }
             }
         }

@@ -24,6 +24,7 @@ namespace AlarmDisk
 						}
 						uptimeWMIWatch.Start();
 					} catch {
+						m_isWatching = false;
 					}
 		}
 
@@ -176,7 +177,7 @@ namespace AlarmDisk
 						break;
 
 					case 10:
-						if (vs.Revision.ToString() == "2222A")
+						if (vs.Build == 2222)
 							osName.Append("98SE");
 						else
 							osName.Append("98");
@@ -230,9 +231,11 @@ namespace AlarmDisk
 				WindowsPrincipal user_princ = new WindowsPrincipal(user);
 				isAdmin = user_princ.IsInRole(WindowsBuiltInRole.Administrator);
 			} else {
-				UserPrincipal user_princ = UserPrincipal.Current;
-				PrincipalContext machine_princ = new PrincipalContext(ContextType.Machine, null);
-				isAdmin = user_princ.IsMemberOf(machine_princ, IdentityType.Name, "Administrators");
+				// The group is looked up by its well-known SID, as its name follows the system's language.
+				using (UserPrincipal user_princ = UserPrincipal.Current)
+				using (PrincipalContext machine_princ = new PrincipalContext(ContextType.Machine, null))
+					isAdmin = user_princ.IsMemberOf(machine_princ, IdentityType.Sid,
+						new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Value);
 			}
 			return isAdmin;
 		}

@@ -259,7 +259,7 @@ namespace AlarmDisk
 							}
 						}
 					}
-					catch { }
+					catch (Exception e) when (!(e is ManagementException)) { }
 				}
 				catch (ManagementException)
 				{

@@ -18,7 +18,7 @@ namespace System.Management {
         public ManagementException(string message) : base(message) { }
     }
 
-    public class ManagementBaseObject {
+    public class ManagementBaseObject : IDisposable {
         internal Dictionary<string, object> m_props;
 
         // Pairs of property name and value; WMI property names ignore case.
@@ -42,6 +42,8 @@ namespace System.Management {
                 throw new ManagementException("Not found");
             return value;
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject {
@@ -74,7 +76,7 @@ namespace System.Management {
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable {
+    public class ManagementObjectCollection : IEnumerable, IDisposable {
         private List<ManagementObject> m_items;
 
         internal ManagementObjectCollection(List<ManagementObject> items) {
@@ -84,6 +86,8 @@ namespace System.Management {
         public IEnumerator GetEnumerator() {
             return m_items.GetEnumerator();
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable {

@@ -162,10 +162,11 @@ static void pass_through(drive_t *d, uint8_t *buf, uint32_t size)
         regs[3] = (uint8_t)(v >> 8);
         regs[4] = (uint8_t)(v >> 16);
         regs[5] = (uint8_t)(0x40 | ((v >> 24) & 0x0F));
-    } else if (regs[6] == 0x27) {                       /* READ NATIVE MAX ADDRESS EXT: bits 24-47 */
-        regs[2] = (uint8_t)(v >> 24);
-        regs[3] = (uint8_t)(v >> 32);
-        regs[4] = (uint8_t)(v >> 40);
+    } else if (regs[6] == 0x27) {                       /* READ NATIVE MAX ADDRESS EXT */
+        int shift = (regs[7] & 0x80) ? 24 : 0;          /* HOB set: bits 24-47, else bits 0-23 */
+        regs[2] = (uint8_t)(v >> shift);
+        regs[3] = (uint8_t)(v >> (shift + 8));
+        regs[4] = (uint8_t)(v >> (shift + 16));
     } else if (regs[6] == 0xB1 && regs[0] == 0xC2 && dataSize >= 512 && size >= 12 + 512) {
         memset(buf + 12, 0, 512);                       /* DEVICE CONFIGURATION IDENTIFY */
         put_le(buf + 12, 2, 2);

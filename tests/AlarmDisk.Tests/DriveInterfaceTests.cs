@@ -32,9 +32,12 @@ namespace AlarmDisk.Tests
         {
             WithDrives(new[] {
                 "ST3500418AS|5VM1ABCD|CC38|1234|1000000|1000000|1000000|100",
-                "WDC WD5000AAKS-00V1A0|WD-WCAWF1234567|05.01D05|7|900000|1000000|1200000|100" }, drives =>
+                "WDC WD5000AAKS-00V1A0|WD-WCAWF1234567|05.01D05|7|900000|1000000|1200000|100",
+                // Over 2^28 sectors the 48-bit reads answer: a plain drive, then an HPA of 167 sectors.
+                "ST1000DM003|Z1D2EFGH|CC43|9|1953525167|1953525167|1953525167|100",
+                "ST1000DM003|Z1D2IJKL|CC43|9|1953525000|1953525167|1953525167|100" }, drives =>
             {
-                Assert.Equal(2, drives.DriveCount);
+                Assert.Equal(4, drives.DriveCount);
                 Assert.Equal("ST3500418AS", drives.GetDriveModelNum(0));
                 Assert.Equal("5VM1ABCD", drives.GetDriveSerialNum(0));
                 Assert.Equal("CC38", drives.GetDriveFirmRev(0));
@@ -52,6 +55,10 @@ namespace AlarmDisk.Tests
                 Assert.False(drives.HasDCO(0));
                 Assert.True(drives.HasHPA(1));
                 Assert.True(drives.HasDCO(1));
+                Assert.False(drives.HasHPA(2));
+                Assert.False(drives.HasDCO(2));
+                Assert.True(drives.HasHPA(3));
+                Assert.False(drives.HasDCO(3));
             });
         }
 

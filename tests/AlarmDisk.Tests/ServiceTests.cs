@@ -199,6 +199,8 @@ namespace AlarmDisk.Tests
                 Assert.True(wait.Wait(5000));
                 Assert.Equal(ADDefines.STRING_TO_STOP_UI, AlarmDiskPipe.Read(quitter));
             }
+            // With no service to answer, a command is not reported as sent.
+            Assert.False(AlarmDiskPipeClient.NonDataCmd(WndSrvcCmd.RESTART_AD));
         }
     }
 }

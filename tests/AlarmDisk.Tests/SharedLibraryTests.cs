@@ -108,6 +108,11 @@ namespace AlarmDisk.Tests
             Assert.Equal(process.CreationDate, back.CreationDate);
             Assert.Equal(ProcessType.BaselineOnly, back.PType);
             Assert.False(new ProcessInfo_t().FromDataString(",1,2,3"));
+            process.CommandLine = "\"C:\\Apps, Inc\\svc.exe\" -k";
+            process.ExePath = @"C:\Apps, Inc\svc.exe";
+            Assert.True(back.FromDataString(process.ToDataString()));
+            Assert.True(back.Compare(process));
+            Assert.Equal(process.CreationDate, back.CreationDate);
 
             var entry = new EventLogEx_t {
                 TimeStamp = DateTime.UtcNow, Type = EventLogEntryType.Warning, EventID = 0x200,
@@ -120,6 +125,10 @@ namespace AlarmDisk.Tests
             Assert.Equal(DateTimeKind.Utc, entryBack.TimeStamp.Kind);
             Assert.Equal("Windows is starting up", entryBack.Event);
             Assert.False(entryBack.FromDataString("1,2,3"));
+            entry.EventID = 7;
+            Assert.True(entryBack.FromDataString(entry.ToDataString()));
+            Assert.Equal(7, entryBack.EventID);
+            Assert.Equal("", entryBack.Event);
         }
 
         [Fact]
@@ -136,6 +145,8 @@ namespace AlarmDisk.Tests
             var got = new List<string>();
             SensLogon2EventHandler handler = (user, session) => got.Add(user + "#" + session);
             SensLogon2.Logon += handler;
+            // Removing a handler from an event that has none leaves the subscription in place.
+            SensLogon2.Logoff -= handler;
             EventSystemRegistrar.Fire(s => s.Logon("alice", 3));
             EventSystemRegistrar.Fire(s => s.Logoff("alice", 3));
             SensLogon2.Logon -= handler;

@@ -79,6 +79,7 @@ namespace ATA_Devices {
                 }
                 else
                 {
+                    drv.Dispose();
                     m_continue = false;
                 }
             } while (m_continue);
@@ -592,9 +593,8 @@ namespace ATA_Devices {
                 Marshal.PtrToStructure(m_pin.AddrOfPinnedObject(), m_idData);
                 m_pin.Free();
 
-                // Here only a failed non-bExt read falls back to bExt. A saturated 28-bit value is
-                // kept, unlike in HasHPA.
-                if (!SetNativeMax(driveIndex, false))
+                // As in HasHPA, a failed or saturated 28-bit read falls back to bExt.
+                if ((!SetNativeMax(driveIndex, false)) || (m_drives[driveIndex].NativeMax >= 268435454))
                 {
                     SetNativeMax(driveIndex, true);
                 }
@@ -628,8 +628,12 @@ namespace ATA_Devices {
                     m_regIn.commandReg = 0x27;
                     m_regOut.deviceHeadReg = 0x40;
                     m_regOut.commandReg = 0x27;
+                    // The HOB bit (bit 7 of the device control register, passed in the reserved
+                    // byte) makes m_regIn read back address bits 24-47; m_regOut reads bits 0-23.
+                    m_regIn.reserved = 0x80;
 
-                    m_ret = SendATACommand(driveIndex, ref m_regIn, ref m_bufOut, ref m_bufIn);
+                    m_ret = SendATACommand(driveIndex, ref m_regIn, ref m_bufOut, ref m_bufIn) &&
+                        SendATACommand(driveIndex, ref m_regOut, ref m_bufOut, ref m_bufIn);
                     if (m_ret && (m_regIn.commandReg & 0x01) == 0 && (m_regOut.commandReg & 0x01) == 0)
                     {
                         // Save native max

@@ -13,10 +13,12 @@ namespace AlarmDiskService {
                 foreach (String arg in args) {
                     switch (arg) {
                         case "/i":
-                            SelfInstaller.Install();
+                            if (!SelfInstaller.Install())
+                                Console.Error.WriteLine("The service could not be installed.");
                             break;
                         case "/u":
-                            SelfInstaller.Uninstall();
+                            if (!SelfInstaller.Uninstall())
+                                Console.Error.WriteLine("The service could not be uninstalled.");
                             break;
                         default:
                             break;

@@ -107,8 +107,8 @@ namespace AlarmDiskService {
         private void ProcessCreated_EventArrived(object sender, EventArrivedEventArgs args) {
             // The trace event carries only the process ID, so the full Win32_Process object is
             // fetched by that ID.
-            ManagementObject process = new ManagementObject("Win32_Process.Handle='" + args.NewEvent["ProcessID"].ToString() + "'");
-            SendData(new ProcessInfoWrapper_t(new ProcessInfo_t(process), ProcessListAction.AddItem));
+            using (ManagementObject process = new ManagementObject("Win32_Process.Handle='" + args.NewEvent["ProcessID"].ToString() + "'"))
+                SendData(new ProcessInfoWrapper_t(new ProcessInfo_t(process), ProcessListAction.AddItem));
         }
 
         private void ProcessDeleted_EventArrived(object sender, EventArrivedEventArgs args) {
@@ -151,12 +151,14 @@ namespace AlarmDiskService {
 
             try {
                 List<ProcessInfo_t> list = new List<ProcessInfo_t>();
-                ManagementObjectSearcher processSearcher =
-                    new ManagementObjectSearcher("SELECT * FROM Win32_Process");
-                foreach (ManagementBaseObject item in processSearcher.Get()) {
-                    ProcessInfo_t newProc = new ProcessInfo_t(item);
-                    newProc.PType = ProcessType.BaselineOnly;
-                    list.Add(newProc);
+                using (ManagementObjectSearcher processSearcher =
+                    new ManagementObjectSearcher("SELECT * FROM Win32_Process"))
+                using (ManagementObjectCollection processes = processSearcher.Get()) {
+                    foreach (ManagementBaseObject item in processes) {
+                        ProcessInfo_t newProc = new ProcessInfo_t(item);
+                        newProc.PType = ProcessType.BaselineOnly;
+                        list.Add(newProc);
+                    }
                 }
 
                 // ToFileTime produces a new name on each call, so earlier baselines are kept. The

@@ -108,7 +108,9 @@ namespace AlarmDiskShared {
                 return false;
             }
 
-            Event = eventIDs[EventID];
+            // An event ID missing from the table leaves Event empty.
+            string text;
+            Event = eventIDs.TryGetValue(EventID, out text) ? text : String.Empty;
 
             return true;
         }

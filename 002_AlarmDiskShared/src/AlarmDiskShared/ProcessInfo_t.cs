@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Management;
+using System.Text;
 
 namespace AlarmDiskShared {
     /// <summary>
@@ -72,15 +74,17 @@ namespace AlarmDiskShared {
                 string handle = item["Handle"].ToString();
                 // GetOwner has to be invoked on a bound Win32_Process object, which is built here
                 // from the Handle value of the query result.
-                ManagementObject findUser = new ManagementObject("Win32_Process.Handle='" + handle + "'");
-                // Any exception from GetOwner is ignored, and User and Domain then stay empty.
-                try {
-                    ManagementBaseObject OutParams = findUser.InvokeMethod("GetOwner", null, null);
-                    if (OutParams != null) {
-                        if (OutParams["User"] != null)   User = OutParams["User"].ToString();
-                        if (OutParams["Domain"] != null) Domain = OutParams["Domain"].ToString();
-                    }
-                } catch {}
+                using (ManagementObject findUser = new ManagementObject("Win32_Process.Handle='" + handle + "'")) {
+                    // Any exception from GetOwner is ignored, and User and Domain then stay empty.
+                    try {
+                        using (ManagementBaseObject OutParams = findUser.InvokeMethod("GetOwner", null, null)) {
+                            if (OutParams != null) {
+                                if (OutParams["User"] != null)   User = OutParams["User"].ToString();
+                                if (OutParams["Domain"] != null) Domain = OutParams["Domain"].ToString();
+                            }
+                        }
+                    } catch {}
+                }
             }
         }
 
@@ -120,9 +124,12 @@ namespace AlarmDiskShared {
         /// <returns></returns>
         public bool FromDataString(String buffer) {
             // Field 0 is the empty text before the leading comma that ToDataString writes. Data
-            // therefore starts at index 1, and eleven fields are needed.
+            // therefore starts at index 1, and eleven fields are needed. More than eleven means a
+            // text field holds a comma, and ToDataString then quoted the text fields.
             String[] strings = buffer.Split(new Char[] { ',' });
             bool result = false;
+            if (strings.Length > 11)
+                strings = SplitQuoted(buffer);
 
             try {
                 if (strings.Length >= 11) {
@@ -153,18 +160,46 @@ namespace AlarmDiskShared {
         public string ToDataString() {
             // The leading comma leaves field 0 empty. Example:
             // ",4,0,120,0,name,cmd,path,user,dom,<binary date>". CreationDate is written with
-            // ToBinary and read back with FromBinary.
+            // ToBinary and read back with FromBinary. Where a text field holds a comma, every text
+            // field is quoted, with its quotes doubled: ,4,0,120,0,"name","a,b",...
+            bool quote = (Name + CommandLine + ExePath + User + Domain).Contains(",");
             return ","
                 + ProcessID.ToString() + ","
                 + ParentProcessID.ToString() + ","
                 + HandleCount.ToString() + ","
                 + SessionID.ToString() + ","
-                + Name + ","
-                + CommandLine + ","
-                + ExePath + ","
-                + User + ","
-                + Domain + ","
+                + Quote(Name, quote) + ","
+                + Quote(CommandLine, quote) + ","
+                + Quote(ExePath, quote) + ","
+                + Quote(User, quote) + ","
+                + Quote(Domain, quote) + ","
                 + CreationDate.ToBinary().ToString();
+        }
+
+        private static string Quote(string text, bool quote) {
+            return quote ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+        }
+
+        /// <summary>
+        /// Splits a record at the commas that stand outside quotes, and unquotes its fields.
+        /// </summary>
+        private static String[] SplitQuoted(String buffer) {
+            List<String> fields = new List<String>();
+            StringBuilder field = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < buffer.Length; i++) {
+                if (buffer[i] == '"' && quoted && i + 1 < buffer.Length && buffer[i + 1] == '"')
+                    field.Append(buffer[++i]);
+                else if (buffer[i] == '"')
+                    quoted = !quoted;
+                else if (buffer[i] == ',' && !quoted) {
+                    fields.Add(field.ToString());
+                    field.Length = 0;
+                } else
+                    field.Append(buffer[i]);
+            }
+            fields.Add(field.ToString());
+            return fields.ToArray();
         }
     }
 }

@@ -120,11 +120,12 @@ namespace SENS {
         /// <param name="oldDel">The delegate to be removed from the list.</param>
         /// <returns>A list of registered event subscribers.</returns>
         private static SensLogon2EventHandler UnregisterEvent(SensLogon2EventHandler original, SensLogon2EventHandler oldDel) {
-            // The count drops only when an event's last handler is removed. At zero, the
-            // subscription is disposed and cleared so that a later RegisterEvent creates a fresh
-            // one.
+            // The count drops only when an event's last handler is removed, not when a handler
+            // is removed from an event that has none. At zero, the subscription is disposed and
+            // cleared so that a later RegisterEvent creates a fresh one.
+            bool hadHandlers = (original != null);
             original -= oldDel;
-            if (original == null) {
+            if (hadHandlers && original == null) {
                 registerCount--;
                 if (registerCount == 0) {
                     eventCatcher.Dispose();
