@@ -100,7 +100,7 @@ namespace ATA_Devices {
             // IDENTIFY answers with one 512-byte sector. The output size of 528 leaves 16 bytes
             // beyond that sector. The input length is fixed at 32 bytes rather than taken from
             // Marshal.SizeOf.
-            IoPkt.bufferSize = 512;
+            IoPkt.bufferSize = ADDefines.IDENTIFY_DATA_SIZE;
             IoPkt.ataPacket.sectorCountReg = 1;
             IoPkt.ataPacket.sectorNumReg = 1;
             IoPkt.ataPacket.deviceHeadReg = 0xA0;
@@ -110,11 +110,11 @@ namespace ATA_Devices {
 
             bool status = Win32.Kernel32.DeviceIoControl(
                                         idDrive,				// drive handle
-                                        0x7C088u,          // IOCTL command
+                                        ADDefines.SMART_RCV_DRIVE_DATA, // IOCTL command
                                         IoPkt,                   // input data buffer
-                                        32u,				// size of input data buffer
+                                        ADDefines.IDENTIFY_INPUT_SIZE,	// size of input data buffer
                                         ataIdData,                // output data buffer
-                                        528u,							// size of output data buffer
+                                        ADDefines.IDENTIFY_PACKET_SIZE,	// size of output data buffer
                                         ref bytesReturned,		// byte count
                                         (IntPtr)(0));				// NULL overlapped pointer
             return status;
@@ -242,7 +242,7 @@ namespace ATA_Devices {
             IoPkt.ataPacket.commandReg = ADDefines.SMART_CMD;
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        ADDefines.DEVIOCODE_002,                        // Command
+                                        ADDefines.SMART_SEND_DRIVE_COMMAND,                // Command
                                         IoPkt,       // In Buffer
                                         32u,      // Buffer
                                         diskData,     // Out Buffer
@@ -269,7 +269,7 @@ namespace ATA_Devices {
             IoPkt.ataPacket.commandReg = ADDefines.SMART_CMD;
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        ADDefines.DEVIOCODE_002,                        // Command
+                                        ADDefines.SMART_SEND_DRIVE_COMMAND,                // Command
                                         IoPkt,       // In Buffer
                                         32u,      // Buffer
                                         diskData,     // Out Buffer
@@ -301,7 +301,7 @@ namespace ATA_Devices {
             uint outDataBufferSize = (uint)Marshal.SizeOf(typeof(RawSMARTAttributes));
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        0x7C088u,                                 // Command
+                                        ADDefines.SMART_RCV_DRIVE_DATA,           // Command
                                         IoPkt,               // Input Buffer
                                         32u,      // Input Buffer Size
                                         attributes,     // Output Buffer
@@ -333,7 +333,7 @@ namespace ATA_Devices {
             uint outDataBufferSize = (uint)Marshal.SizeOf(typeof(RawSMARTThreshold));
 
             bool status = Win32.Kernel32.DeviceIoControl(m_drives[driveIndex].pHandle, // Handle
-                                        0x7C088u,                                 // Command
+                                        ADDefines.SMART_RCV_DRIVE_DATA,           // Command
                                         IoPkt,               // Input Buffer
                                         32u,      // Input Buffer Size
                                         threshold,           // Output Buffer
@@ -355,7 +355,7 @@ namespace ATA_Devices {
             }
             else
             {
-                attrName.Append("Unknown Attributes");
+                attrName.Append(ADDefines.UNK_STR);
             }
         }
 
@@ -413,7 +413,7 @@ namespace ATA_Devices {
                 // Send the buffer to drive
                 Win32.Kernel32.DeviceIoControl(
                     m_drives[driveIndex].pHandle,
-                    ADDefines.DEVIOCODE_003,
+                    ADDefines.IOCTL_IDE_PASS_THROUGH,
                     sendBuffer,
                     (uint)(sendBuffer.Length),
                     sendBuffer,

@@ -89,9 +89,9 @@ namespace AlarmDiskShared {
         /// 0x7fff is 32767, the largest value of a signed 16-bit integer.
         /// </summary>
         public const uint RAND_MAX_AD = 0x7fff;
-        public const uint DEVIOCODE_001 = 0x0007C088;
-        public const uint DEVIOCODE_002 = 0x0007C084;
-        public const uint DEVIOCODE_003 = 0x0004D028;
+        public const uint SMART_RCV_DRIVE_DATA     = 0x0007C088;
+        public const uint SMART_SEND_DRIVE_COMMAND = 0x0007C084;
+        public const uint IOCTL_IDE_PASS_THROUGH   = 0x0004D028;
 
         public const byte ID_CMD                   = 0xEC;
         public const byte SMART_CMD                = 0xB0;
