@@ -21,7 +21,7 @@ namespace AlarmDisk
                 bool cr = false;
                 try
                 {
-                    commPipe = new NamedPipeClientStream(".", "AlarmDisk Data Pipeline", PipeDirection.InOut, PipeOptions.Asynchronous);
+                    commPipe = new NamedPipeClientStream(".", ADDefines.DATA_PIPE_STREAM, PipeDirection.InOut, PipeOptions.Asynchronous);
                     commPipe.Connect(800);
                     if (commPipe.IsConnected)
                     {
@@ -71,7 +71,7 @@ namespace AlarmDisk
                                     {
                                         if (fsPaths is String)
                                         {
-                                            if ((String)fsPaths == "First time start. Set Default path.")
+                                            if ((String)fsPaths == ADDefines.FSC_SET_DEFAULT_PATH)
                                                 fsPaths = new List<FileSysWatchPacket>(
                                                     new FileSysWatchPacket[] { new FileSysWatchPacket(ADDefines.DEFAULT_FSC_WATCH_PATH, true) });
                                         }

@@ -134,7 +134,7 @@ namespace AlarmDisk
                     m_listener = null;
                 }
 
-                m_listener = new NamedPipeServerStream("ADRunningCollecterPipe", PipeDirection.In, 1, PipeTransmissionMode.Byte,
+                m_listener = new NamedPipeServerStream(ADDefines.PROCESS_CATCHER, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
 
                 m_listener.BeginWaitForConnection(ConnectionMade, m_listener);

@@ -26,7 +26,7 @@ namespace AlarmDisk
             {
                 m_quitter.EndWaitForConnection(result);
                 Object msg = AlarmDiskPipe.Read(m_quitter);
-                if (msg is string && ((string)msg) == "AlarmDisk you will shutdown Now!")
+                if (msg is string && ((string)msg) == ADDefines.STRING_TO_STOP_UI)
                 {
                     m_quitter.Dispose();
                     m_dispatcher.BeginInvoke(ExitApp);
@@ -49,7 +49,7 @@ namespace AlarmDisk
             {
                 if (m_quitter != null)
                     m_quitter.Dispose();
-                m_quitter = new NamedPipeServerStream("AlarmDiskTheQuittersPipeLine", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                m_quitter = new NamedPipeServerStream(ADDefines.QUITTERS_PIPE_STREAM, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 m_quitter.BeginWaitForConnection(ConnectionMade, m_quitter);
             }
             catch { }
