@@ -18,7 +18,7 @@ namespace AlarmDisk
             {
                 if (commPipe != null)
                     commPipe.Dispose();
-                bool cr = false;
+                bool connected = false;
                 try
                 {
                     commPipe = new NamedPipeClientStream(".", ADDefines.DATA_PIPE_STREAM, PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -26,11 +26,11 @@ namespace AlarmDisk
                     if (commPipe.IsConnected)
                     {
                         commPipe.ReadMode = PipeTransmissionMode.Byte;
-                        cr = true;
+                        connected = true;
                     }
                 }
                 catch {}
-                return cr;
+                return connected;
             }
             catch {}
             return false;

@@ -20,7 +20,7 @@ namespace AlarmDisk
         private bool m_noAlerts;
         private bool m_noAccepted;
         private int m_acceptedAlertTabIdx;
-        private event PropertyChangedEventHandler p;
+        private event PropertyChangedEventHandler m_propertyChanged;
         public UpdateSystemTrayDelegate UpdateSystemTray;
 
         public int AcceptedAlertTabIdx
@@ -45,14 +45,14 @@ namespace AlarmDisk
 
         public event PropertyChangedEventHandler PropertyChanged
         {
-            add { p += value; }
-            remove { p -= value; }
+            add { m_propertyChanged += value; }
+            remove { m_propertyChanged -= value; }
         }
 
         public void NotifyPropertyChanged(String name)
         {
-            if (p != null)
-                p(this, new PropertyChangedEventArgs(name));
+            if (m_propertyChanged != null)
+                m_propertyChanged(this, new PropertyChangedEventArgs(name));
         }
 
         public int MinorAlertCount

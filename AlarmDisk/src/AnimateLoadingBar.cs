@@ -36,7 +36,7 @@ namespace AlarmDisk
 
         public void Animate()
         {
-            ThreadStart stringDel = null;
+            ThreadStart animateDel = null;
 
             // The lock makes the IsRunning check and set one step, so two calls cannot start two
             // loops.
@@ -53,13 +53,13 @@ namespace AlarmDisk
                         m_bar.Visibility = Visibility.Visible;
                     }));
 
-                    stringDel = new ThreadStart(Animating);
+                    animateDel = new ThreadStart(Animating);
                 }
             }
 
             //went we release the lock this will begin of the conditon above is met
-            if (stringDel != null)
-                stringDel.BeginInvoke(FinishedAnimating, stringDel);
+            if (animateDel != null)
+                animateDel.BeginInvoke(FinishedAnimating, animateDel);
         }
 
         public void Stop()

@@ -87,7 +87,7 @@ namespace AlarmDisk
                 }
                 catch { }
             }
-            m_status.DisposeTimer();
+            m_status.DisposeWatcher();
             m_trayIcon.Dispose();
         }
 

@@ -237,7 +237,7 @@ namespace AlarmDisk
                             ThreadStart activeRemove = null;
                             int remBlIdx = -1;
                             int remActiveIdx = -1;
-                            int provLinkCmdIdx = -1;
+                            int sameNameActiveIdx = -1;
 
                             ThreadStart blEquivRem = null;
 
@@ -264,15 +264,15 @@ namespace AlarmDisk
                                             }));
 
                                             remBlIdx = -1;
-                                            provLinkCmdIdx = -1;
+                                            sameNameActiveIdx = -1;
                                             break;
                                         }
                                     }
 
-                                    if (provLinkCmdIdx == -1 && m_processList[i].PType == ProcessType.ActiveOnly &&
+                                    if (sameNameActiveIdx == -1 && m_processList[i].PType == ProcessType.ActiveOnly &&
                                         remove.Name == m_processList[i].Name)
                                     {
-                                        provLinkCmdIdx = i;
+                                        sameNameActiveIdx = i;
                                     }
                                 }
                             }
@@ -282,10 +282,10 @@ namespace AlarmDisk
                             {
                                 if (remBlIdx != -1)
                                 {
-                                    if (provLinkCmdIdx != -1)
+                                    if (sameNameActiveIdx != -1)
                                     {
                                         m_activeOnlyCnt--;
-                                        m_processList[provLinkCmdIdx].PType = ProcessType.ActiveBaseline;
+                                        m_processList[sameNameActiveIdx].PType = ProcessType.ActiveBaseline;
                                         baselineRemove = new ThreadStart(() =>
                                         {
                                             m_processList.RemoveAt(remBlIdx);
@@ -595,7 +595,7 @@ namespace AlarmDisk
             try
             {
                 string mostRecent = string.Empty;
-                long saveDatelong = 0;
+                long mostRecentDate = 0;
 
                 string[] baselines = Directory.GetFiles(ADDefines.BASELINE_FOLDER, "*.bl");
                 foreach (string file in baselines)
@@ -606,10 +606,10 @@ namespace AlarmDisk
                         int offset = file.LastIndexOf(@"\") + 1;
                         string saveDate = file.Substring(offset, file.Length - 3 - offset);
                         long saveDateLong = Convert.ToInt64(saveDate);
-                        if (saveDateLong > saveDatelong)
+                        if (saveDateLong > mostRecentDate)
                         {
                             mostRecent = file;
-                            saveDatelong = saveDateLong;
+                            mostRecentDate = saveDateLong;
                         }
                     }
                     catch

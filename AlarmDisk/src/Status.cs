@@ -38,7 +38,7 @@ namespace AlarmDisk
 			m_isWatching = false;
 		}
 
-		public void DisposeTimer()
+		public void DisposeWatcher()
 		{
 			if (uptimeWMIWatch != null) {
 				uptimeWMIWatch.Stop();
@@ -79,20 +79,20 @@ namespace AlarmDisk
 
 		public static string OSName {
 			get {
-				ManagementObjectSearcher os = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
+				ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
 				StringBuilder osName = new StringBuilder();
 				int arch = 0;
 				try {
-					foreach (ManagementObject _os in os.Get()) {
+					foreach (ManagementObject os in searcher.Get()) {
 						try {
-							osName.Append((_os.GetPropertyValue("Caption") as string).Trim());
+							osName.Append((os.GetPropertyValue("Caption") as string).Trim());
 						} catch {
 						}
 						if (osName.Length != 0) {
 							//Append service pack
 							string data = null;
 							try {
-								data = _os.GetPropertyValue("ServicePackMajorVersion").ToString();
+								data = os.GetPropertyValue("ServicePackMajorVersion").ToString();
 							} catch {
 								data = null;
 							}
@@ -104,7 +104,7 @@ namespace AlarmDisk
 
 							//Append Architecture (if applicable)
 							try {
-								data = _os.GetPropertyValue("OSArchitecture") as string;
+								data = os.GetPropertyValue("OSArchitecture") as string;
 							} catch {
 								data = null;
 							}
@@ -120,7 +120,7 @@ namespace AlarmDisk
 
 							//Append build
 							try {
-								data = _os.GetPropertyValue("BuildNumber") as string;
+								data = os.GetPropertyValue("BuildNumber") as string;
 							} catch {
 								data = null;
 							}
@@ -145,9 +145,9 @@ namespace AlarmDisk
 			get {
 				string retVal = "Unknown System Installation Date";
 				try {
-					ManagementObjectSearcher os = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
-					foreach (ManagementObject _os in os.Get()) {
-						DateTime installD = ADDefines.ParseCIMDate(_os.GetPropertyValue("InstallDate").ToString());
+					ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
+					foreach (ManagementObject os in searcher.Get()) {
+						DateTime installD = ADDefines.ParseCIMDate(os.GetPropertyValue("InstallDate").ToString());
 						if (installD != DateTime.MinValue)
 							retVal = "System Installed " + installD.ToLongDateString() + ", " + installD.ToShortTimeString();
 					}

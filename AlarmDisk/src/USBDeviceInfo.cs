@@ -127,15 +127,15 @@ namespace AlarmDisk
 							else if (reader.Peek() == (int)'\t')
 							{
 								reader.Read();
-								Boolean prodLoopDone = true;
-								while (prodLoopDone)
+								Boolean moreProducts = true;
+								while (moreProducts)
 								{
 									reader.ReadBlock(chID, 0, chID.Length);
 									productID = Convert.ToInt16(new String(chID), 16);
 									productNameStr = reader.ReadLine().Trim(); //In this case, trim empty space
 									m_vendorList[vendorID].ProductList.Add(productID, new USBProduct(productID, productNameStr));
 									if (reader.Peek() != (int)'\t')
-										prodLoopDone = false;
+										moreProducts = false;
 									else
 										reader.Read(); //Trim weird spacing
 								}

@@ -575,19 +575,17 @@ namespace ATA_Devices {
             if (driveIndex < DriveCount && m_drives[driveIndex].m_ataIdPkt.commandSetSupport_1.dco)
             {
                 ATACommandPacket cmd = new ATACommandPacket();
-                byte[] m_bufOut = null;
-                byte[] m_bufIn = new byte[512];
+                byte[] m_bufIn = null;
+                byte[] m_bufOut = new byte[512];
                 DCOIdentify m_idData = new DCOIdentify();
 
                 // 1.  Get Max LBA address using DEVICE CONFIGURATION IDENTIFY
                 cmd.featureReg = 0xC2;
                 cmd.commandReg = 0xB1;
-                // The names are crossed here. m_bufOut (null) fills the bufferIn slot and m_bufIn
-                // fills the bufferOut slot, so m_bufIn receives the drive's 512 bytes.
-                // SendATACommand copies data back only on success, so after a failure m_bufIn
-                // stays all zero.
-                SendATACommand(driveIndex, ref cmd, ref m_bufOut, ref m_bufIn);
-                GCHandle m_pin = GCHandle.Alloc(m_bufIn, GCHandleType.Pinned);
+                // m_bufOut receives the drive's 512 bytes. SendATACommand copies data back only on
+                // success, so after a failure m_bufOut stays all zero.
+                SendATACommand(driveIndex, ref cmd, ref m_bufIn, ref m_bufOut);
+                GCHandle m_pin = GCHandle.Alloc(m_bufOut, GCHandleType.Pinned);
                 // PtrToStructure fills the existing m_idData object in place, which requires
                 // DCOIdentify to be a class with sequential or explicit layout.
                 Marshal.PtrToStructure(m_pin.AddrOfPinnedObject(), m_idData);
