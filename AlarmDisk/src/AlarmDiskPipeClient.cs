@@ -100,7 +100,7 @@ namespace AlarmDisk
                                 retval = AlarmDiskPipe.Read(commPipe);
                                 break;
                         }
-                        commPipe.Write(BitConverter.GetBytes((Int32)1), 0, 4); //Success
+                        commPipe.Write(BitConverter.GetBytes(1), 0, 4); //Success
                     }
                     catch
                     {
@@ -128,7 +128,7 @@ namespace AlarmDisk
                     {
                         commPipe.Write(BitConverter.GetBytes((Int32)command), 0, 4);
                         AlarmDiskPipe.Write(commPipe, data);
-                        commPipe.Write(BitConverter.GetBytes((Int32)1), 0, 4); //Success
+                        commPipe.Write(BitConverter.GetBytes(1), 0, 4); //Success
                         retval = true;
                     }
                     catch { retval = false; }

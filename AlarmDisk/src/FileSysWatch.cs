@@ -339,9 +339,8 @@ namespace AlarmDisk
 
                 if (potentialChild != null)
                 {
-                    var parent = potentialChild.Parent;
-                    potentialChild = parent;
-                    if (parent != null)
+                    potentialChild = potentialChild.Parent;
+                    if (potentialChild != null)
                         continue;
                 }
 

@@ -401,7 +401,7 @@ namespace AlarmDisk
                                 int blEquiv = -1;
                                 for (int j = 0; j < m_processList.Count; j++)
                                 {
-                                    if ((object)m_processList[j] == (object)m_processList[i])
+                                    if (m_processList[j] == m_processList[i])
                                     {
                                         continue;
                                     }

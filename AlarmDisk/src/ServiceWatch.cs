@@ -259,7 +259,7 @@ namespace AlarmDisk
                     try
                     {
                         TextBlock tmpTxtBlk = new TextBlock();
-                        tmpTxtBlk.Foreground = (Brush)tmpColor;
+                        tmpTxtBlk.Foreground = tmpColor;
                         // IgnoreDate holds a DateTime.ToBinary value; if it cannot be converted,
                         // the catch falls through to the "N/A" text below.
                         DateTime dtIgnored = DateTime.FromBinary(entry.IgnoreDate);
@@ -291,7 +291,7 @@ namespace AlarmDisk
             }
             // Severity comes from the shared table keyed by the alert's type, not from the alert
             // instance itself.
-            AlertWarning classification = Alert.AlertsDictionary[(Enum)((Alert)(value)).Type].Warning;
+            AlertWarning classification = Alert.AlertsDictionary[alt.Type].Warning;
             switch (classification)
             {
                 case AlertWarning.Minor:
@@ -514,7 +514,6 @@ namespace AlarmDisk
             // and is appended to on each call.
             using (System.IO.StreamWriter sw = new System.IO.StreamWriter(System.IO.File.Open(ctrl.Name + "_ControlTemplate.txt", System.IO.FileMode.Append)))
             {
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 System.Xml.XmlWriterSettings xmlSettings = new System.Xml.XmlWriterSettings();
                 xmlSettings.Indent = true;
                 using (System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(sw, xmlSettings))

@@ -121,10 +121,10 @@ namespace AlarmDisk
 						while (!reader.EndOfStream)
 						{
 							//'#' MEANS COMMENT. IGNORE.
-							if(reader.Peek() == (int)'#')
+							if(reader.Peek() == '#')
 								reader.ReadLine();
 							// '\t' MEANS DEVICE DRIVER
-							else if (reader.Peek() == (int)'\t')
+							else if (reader.Peek() == '\t')
 							{
 								reader.Read();
 								Boolean moreProducts = true;
@@ -134,7 +134,7 @@ namespace AlarmDisk
 									productID = Convert.ToInt16(new String(chID), 16);
 									productNameStr = reader.ReadLine().Trim(); //In this case, trim empty space
 									m_vendorList[vendorID].ProductList.Add(productID, new USBProduct(productID, productNameStr));
-									if (reader.Peek() != (int)'\t')
+									if (reader.Peek() != '\t')
 										moreProducts = false;
 									else
 										reader.Read(); //Trim weird spacing
@@ -242,14 +242,14 @@ namespace AlarmDisk
 							{
 								if (m_scanType == USBScanType.Present)
 								{
-									deviceStr = (String)(deviceObj)["Dependent"];
+									deviceStr = (String)deviceObj["Dependent"];
 									int first = deviceStr.IndexOf('"') + 1;
 									int length = deviceStr.LastIndexOf('"') - first;
 									deviceStr = deviceStr.Substring(first, length);
 								}
 								else if (m_scanType == USBScanType.All)
 								{
-									deviceStr = (String)(deviceObj)["DeviceID"];
+									deviceStr = (String)deviceObj["DeviceID"];
 								}
 								USBDeviceInfo info;
 								if ((info = GetDeviceInfoFromString(deviceStr)) != null)

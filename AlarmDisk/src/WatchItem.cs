@@ -36,9 +36,9 @@ namespace AlarmDisk
                 watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
                 watcher.IncludeSubdirectories = includeSubdirectories;
                 watcher.InternalBufferSize = 12288;
-                watcher.Created += new FileSystemEventHandler(fChange.Invoke);
-                watcher.Deleted += new FileSystemEventHandler(fChange.Invoke);
-                watcher.Renamed += new RenamedEventHandler(rChange.Invoke);
+                watcher.Created += fChange;
+                watcher.Deleted += fChange;
+                watcher.Renamed += rChange;
             }
 
             // Set through the property after the watcher exists, so the existence check runs and

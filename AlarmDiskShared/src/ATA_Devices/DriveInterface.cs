@@ -67,7 +67,7 @@ namespace ATA_Devices {
                         (uint)(FileShare.Read | FileShare.Write),
                         (IntPtr)(0),
                         (uint)(FileMode.Open),
-                        (uint)(0),
+                        0,
                         (IntPtr)(0)     //NULL Handle
                 );
 
